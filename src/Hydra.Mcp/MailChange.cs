@@ -39,7 +39,7 @@ public sealed record MailChange(
             MailChangeKind.Moved => "moved " + what + " to " + (Destination?.Name ?? "another folder"),
             MailChangeKind.Archived => "archived " + what,
             MailChangeKind.Deleted => "deleted " + what,
-            MailChangeKind.Junked => "moved " + what + " to Junk",
+            MailChangeKind.MarkedJunk => "moved " + what + " to Junk",
             _ => "moved " + what + " back to your Inbox",
         };
 
@@ -53,3 +53,17 @@ public sealed record MailChange(
 /// <param name="Before">The message as it was before the change.</param>
 /// <param name="IdNow">The identifier the message has now.</param>
 public sealed record ChangedMessage(Message Before, string IdNow);
+
+/// <summary>What a client did to the messages of a <see cref="MailChange"/>.</summary>
+public enum MailChangeKind
+{
+    MarkedRead,
+    MarkedUnread,
+    Flagged,
+    Unflagged,
+    Moved,
+    Archived,
+    Deleted,
+    MarkedJunk,
+    MarkedNotJunk,
+}

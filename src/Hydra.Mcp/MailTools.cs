@@ -397,7 +397,7 @@ public sealed class MailTools
     }
 
     /// <summary>"Jane &lt;jane@example.com&gt;", or just the address when there is no name.</summary>
-    private static string FormatSender(Message m) =>
+    internal static string FormatSender(Message m) =>
         m.SenderName.Length == 0 || m.SenderName == m.SenderAddress
             ? m.SenderAddress
             : $"{m.SenderName} <{m.SenderAddress}>";
