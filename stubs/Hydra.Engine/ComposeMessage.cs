@@ -22,7 +22,7 @@ public sealed class ComposeMessage
 }
 
 /// <summary>The message a reply answers, so the reply joins its conversation.</summary>
-public sealed record ReplyContext(string MessageId, string Subject);
+public sealed record ReplyContext(string MessageId);
 
 /// <summary>How a message was answered.</summary>
 public enum ReplyVerb

@@ -8,7 +8,7 @@ namespace Hydra.Engine;
 public sealed class InMemoryMailStore : IMailStore
 {
     /// <summary>How many messages one search returns before it is cut short.</summary>
-    public const int SearchCap = 100;
+    private const int SearchCap = 100;
 
     private readonly Account _owner;
     private readonly IReadOnlyList<MailFolder> _folders;
@@ -55,7 +55,7 @@ public sealed class InMemoryMailStore : IMailStore
         Locked(() => Entry(messageId).Content);
 
     public Task<ReplyContext> GetReplyContextAsync(string messageId, CancellationToken ct) =>
-        Locked(() => new ReplyContext(messageId, Entry(messageId).Message.Subject));
+        Locked(() => new ReplyContext(Entry(messageId).Message.Id));
 
     public Task<string> SaveDraftAsync(ComposeMessage message, CancellationToken ct) =>
         Locked(() => Add(message, FolderKind.Drafts));

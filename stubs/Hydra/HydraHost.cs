@@ -20,21 +20,20 @@ public sealed class HydraHost : IMailboxSource, IAddressBookSource, IAccessGate,
         Converters = { new JsonStringEnumConverter() },
     };
 
+    private readonly IReadOnlyList<Contact> _contacts;
     private readonly List<MailChange> _undoable = [];
     private readonly Lock _lock = new();
 
     public HydraHost(MailboxFile file)
     {
         Sessions = file.Accounts.Select(Open).ToList();
-        Contacts = file.Contacts;
+        _contacts = file.Contacts;
         Access = file.Access;
         Send = file.Send;
     }
 
     /// <summary>The signed-in accounts.</summary>
     public List<AccountSession> Sessions { get; }
-
-    public IReadOnlyList<Contact> Contacts { get; }
 
     /// <summary>What the user answered Hydra's notification, or set in its Settings.</summary>
     public AccessDecision Access { get; set; }
@@ -50,7 +49,7 @@ public sealed class HydraHost : IMailboxSource, IAddressBookSource, IAccessGate,
         Task.FromResult<IReadOnlyList<AccountSession>>(Sessions);
 
     public Task<IReadOnlyList<Contact>?> GetContactsAsync(CancellationToken ct) =>
-        Task.FromResult(Sessions.Count == 0 ? null : Contacts);
+        Task.FromResult(Sessions.Count == 0 ? null : _contacts);
 
     public Task<AccessDecision> CheckAsync(CancellationToken ct) => Task.FromResult(Access);
 
