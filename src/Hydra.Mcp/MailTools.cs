@@ -652,7 +652,7 @@ public sealed class MailTools
             after.Unread = kind == MailChangeKind.MarkedUnread;
 
         if (kind is MailChangeKind.Flagged or MailChangeKind.Unflagged)
-            after.Priority = kind == MailChangeKind.Flagged;
+            after.Flagged = kind == MailChangeKind.Flagged;
 
         _seen[(session.Account.Id, c.IdNow)] = after;
     }

@@ -78,7 +78,7 @@ public sealed record MessageSummary(
     [Description("Whether it is flagged.")] bool Flagged)
 {
     public static MessageSummary Of(string account, Message m) =>
-        new(account, m.Id, m.FolderId, MailTools.FormatSender(m), m.Subject, m.ReceivedAt, m.Unread, m.Priority);
+        new(account, m.Id, m.FolderId, MailTools.FormatSender(m), m.Subject, m.ReceivedAt, m.Unread, m.Flagged);
 }
 
 /// <summary>What search_mail found.</summary>

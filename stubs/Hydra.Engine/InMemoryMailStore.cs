@@ -76,7 +76,7 @@ public sealed class InMemoryMailStore : IMailStore
     public Task<IReadOnlyList<MessageOutcome>> FlagManyAsync(IReadOnlyList<string> ids, bool flagged, CancellationToken ct) =>
         Each(ids, id =>
         {
-            Entry(id).Message.Priority = flagged;
+            Entry(id).Message.Flagged = flagged;
             return id;
         });
 

@@ -22,8 +22,8 @@ public sealed class Message
 
     public bool Unread { get; set; }
 
-    /// <summary>The flag.</summary>
-    public bool Priority { get; set; }
+    /// <summary>Whether the message is flagged.</summary>
+    public bool Flagged { get; set; }
 
     /// <summary>The same message held under another id, in another folder, as after a move.</summary>
     public Message CopyAt(string newId, string folderId) => new()
@@ -37,6 +37,6 @@ public sealed class Message
         Cc = Cc,
         ReceivedAt = ReceivedAt,
         Unread = Unread,
-        Priority = Priority,
+        Flagged = Flagged,
     };
 }

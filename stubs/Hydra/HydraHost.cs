@@ -125,7 +125,7 @@ public sealed class HydraHost : IMailboxSource, IAddressBookSource, IAccessGate,
                 Cc = m.Cc,
                 ReceivedAt = m.Date,
                 Unread = !m.Read,
-                Priority = m.Flagged,
+                Flagged = m.Flagged,
             },
             new MessageContent(new MessageBody(m.Body), m.Attachments ?? []))));
 
