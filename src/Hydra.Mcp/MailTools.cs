@@ -136,7 +136,7 @@ public sealed class MailTools
                         AccountId = s.Account.Id,
                     };
 
-                    return (s, await s.Mail.SearchAsync(query, ct), Failure: (string?)null);
+                    return (s, await s.Mail.SearchAsync(query, ct), (string?)null);
                 }
                 catch (Exception e) when (e is not OperationCanceledException)
                 {
@@ -409,14 +409,11 @@ public sealed class MailTools
     {
         IReadOnlyList<AccountSession> sessions = await _source.GetSessionsAsync(ct);
 
-        AccountSession? match =
-            sessions.FirstOrDefault(s => string.Equals(s.Account.EmailAddress, account.Trim(), StringComparison.OrdinalIgnoreCase))
+        return sessions.FirstOrDefault(s => string.Equals(s.Account.EmailAddress, account.Trim(), StringComparison.OrdinalIgnoreCase))
             // An unknown id must be an error, not a null, or the caller is told it saved a draft
             // into an account that was never touched.
             ?? sessions.FirstOrDefault(s => s.Account.Id == account)
             ?? throw new McpException($"No account called {account}. Hydra has: {string.Join(", ", sessions.Select(s => s.Account.EmailAddress))}.");
-
-        return match;
     }
 
     private static async Task<MailFolder> FindFolderAsync(AccountSession session, string? folder, CancellationToken ct)
