@@ -54,7 +54,7 @@ public sealed record MailChangeResult(
 public sealed record ChangedId(string OldId, string? NewId);
 
 /// <summary>
-/// The result of undo_move. Said says what was reverted.
+/// The result of undo_last_change. Said says what was reverted.
 /// </summary>
 public sealed record UndoResult(string Said);
 

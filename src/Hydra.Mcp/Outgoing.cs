@@ -4,7 +4,7 @@ using Hydra.Engine;
 namespace Hydra.Mcp;
 
 /// <summary>
-/// What <c>compose_message</c> would send: everything about an outgoing message, named so a
+/// What <c>send_message</c> would send: everything about an outgoing message, named so a
 /// person can decide on it.
 /// </summary>
 /// <param name="From">The account it will leave from.</param>
